@@ -26,11 +26,8 @@ namespace cli.tests
             Directory.SetCurrentDirectory(work);
             File.CreateSymbolicLink(Program.init_exe, Stub("init"));
 
-            Program.reload = 0;
+            // Program's state is static: with nobody logged in before, a login sets all the rest again
             Program.username_old = "";
-            Program.group_old = "";
-            Program.domain_old = "";
-            Program.displayname_old = "";
         }
 
         public void Dispose()
