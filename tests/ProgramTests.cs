@@ -138,6 +138,10 @@ namespace cli.tests
             Program.Send_Data_to_VALRIVIA("--login", "ann lee", "g\\\"q", ".", "Ann Lee");
 
             Assert.Equal(new[] { @"--send ad --login --user=ann\ lee --group=g\\\""q --domain=. --display=Ann#Lee" }, Sent(1));
+
+            // a domain account may have no display name
+            Program.Send_Data_to_VALRIVIA("--login", "ann", "staff", "CORP", null);
+            Assert.Equal("--send ad --login --user=ann --group=staff --domain=CORP --display=", Sent(2)[1]);
         }
 
         [Fact]

@@ -226,7 +226,7 @@ namespace cli
 
         public static int Send_Data_to_VALRIVIA(string proc, string username, string groupname, string domainname, string displayname)
         {
-            if (displayname.ToString() != "")
+            if (!string.IsNullOrEmpty(displayname))
                 displayname = displayname.Replace(" ", "#");
 
             var command = "--send ad " + proc + " --user=" + Quote_Arg(username, false) + " --group=" + Quote_Arg(groupname, false) + " --domain=" + Quote_Arg(domainname, false) + " --display=" + Quote_Arg(displayname, true);
@@ -391,10 +391,11 @@ namespace cli
                 {
                     try
                     {
-                        PrincipalContext ad = new PrincipalContext(ContextType.Domain, usr.Domain);
+                        using PrincipalContext ad = new PrincipalContext(ContextType.Domain, usr.Domain);
                         
                         domain_type = "ad";
-                        domain_cur = System.DirectoryServices.ActiveDirectory.Domain.GetComputerDomain().ToString();
+                        using System.DirectoryServices.ActiveDirectory.Domain computer_domain = System.DirectoryServices.ActiveDirectory.Domain.GetComputerDomain();
+                        domain_cur = computer_domain.ToString();
                     }
                     catch
                     {
@@ -435,12 +436,13 @@ namespace cli
                 {
                     try
                     {
-                        PrincipalContext ad = new PrincipalContext(ContextType.Domain);
-                        UserPrincipal user = UserPrincipal.FindByIdentity(ad, username_cur);
+                        using PrincipalContext ad = new PrincipalContext(ContextType.Domain);
+                        using UserPrincipal user = UserPrincipal.FindByIdentity(ad, username_cur);
+                        using PrincipalSearchResult<Principal> groups = user.GetGroups();
 
-                        foreach (Principal grp in user.GetGroups())
+                        foreach (Principal grp in groups)
                         {
-                            GroupPrincipal gp = (GroupPrincipal)grp;
+                            using GroupPrincipal gp = (GroupPrincipal)grp;
                             group_cur = gp.SamAccountName.Replace(" ", "").ToLower();
                             break;
                         }
