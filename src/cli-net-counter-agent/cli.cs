@@ -306,9 +306,9 @@ namespace cli
                     string[] q = line.Split(sep, StringSplitOptions.RemoveEmptyEntries);
                     if (q.Length == 4)
                     {
-                        if (q[1].ToString() != "")
+                        if (q[1] != "")
                         {
-                            res = q[1].ToString();
+                            res = q[1];
                             break;
                         }
                         else
@@ -353,9 +353,9 @@ namespace cli
                     string[] q = line.Split(sep, StringSplitOptions.RemoveEmptyEntries);
                     if (q.Length == 4)
                     {
-                        if (q[1].ToString() != "")
+                        if (q[1] != "")
                         {
-                            res = q[2].ToString();
+                            res = q[2];
                             break;
                         }
                         else
@@ -387,7 +387,7 @@ namespace cli
             
             foreach (Users_Info usr in users)
             {
-                if (sid.ToString() == usr.SessionID.ToString())
+                if (sid == usr.SessionID.ToString())
                 {
                     try
                     {
@@ -416,7 +416,7 @@ namespace cli
 
             if (found != true)
             {
-                if (username_old.ToString() != "")
+                if (username_old != "")
                 {
                     Log_Write("Logout: Send_to_VALRIVIA");
                     Log_Write("Logout: Username: " + username_old + ", Group: " + group_old + ", Domain: " + domain_old + ", DisplayName: " + displayname_old);
