@@ -140,8 +140,7 @@ namespace cli
 
             public static IntPtr OpenServer(String Name)
             {
-                IntPtr server = WTSOpenServer(Name);
-                return server;
+                return WTSOpenServer(Name);
             }
 
             public static void CloseServer(IntPtr ServerHandle)
@@ -151,9 +150,7 @@ namespace cli
 
             public static IEnumerable<Users_Info> GetUsers(String ServerName)
             {
-                IntPtr server = IntPtr.Zero;
-                List<string> ret = new List<string>();
-                server = OpenServer(ServerName);
+                IntPtr server = OpenServer(ServerName);
 
                 try
                 {
